@@ -38,7 +38,7 @@ namespace handkeyclientcmd
                         string sErr = "";
                         if (true == pParams.isValid(ref sErr))
                         {
-                            HandkeyClient.HandkeyClient pClient = new HandkeyClient.HandkeyClient(pParams);
+                            HandkeyClient pClient = new HandkeyClient(pParams);
                             if (pParams.runMode == "exec")
                             {
                                 //****************************************************
