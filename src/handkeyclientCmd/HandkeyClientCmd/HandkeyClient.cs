@@ -684,6 +684,7 @@ namespace handkeyclientcmd
                         }
 
                     }
+                    logReady = mHandKey.getReaderStatus(ref status) && 0 < status.dlog_rdy;
                 }
                 i++;
                 sw.Stop();
