@@ -32,12 +32,12 @@ namespace handkeyclientcmd.Tests
 
         public void Dispose()
         {
+            mReader.Kill();
             if (mRun != null && !mRun.IsCompleted)
             {
                 send(connectFa(), "CLOSE#");
                 mRun.Wait(5000);
             }
-            mReader.Kill();
         }
 
         internal static UInt16 freePort()
@@ -54,6 +54,8 @@ namespace handkeyclientcmd.Tests
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, pProgram), pArguments);
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
+            // un processus resté en vie ne garde pas la sortie d'erreur du testhost, que dotnet test attend
+            info.RedirectStandardError = true;
             return Process.Start(info);
         }
 
@@ -100,14 +102,15 @@ namespace handkeyclientcmd.Tests
         }
 
         /// <summary>
-        /// Lit les trames reçues jusqu'à la trame qui contient pEnd, ou jusqu'à la fermeture de la connexion
+        /// Lit les trames reçues jusqu'à la trame qui contient pEnd, ou jusqu'à la fermeture de la connexion, 60 s au plus
         /// </summary>
         internal static String receive(TcpClient pFa, String pEnd)
         {
             String received = "";
             byte[] buffer = new byte[4096];
             int count = 1;
-            while (count > 0 && !(received.Contains(pEnd) && received.EndsWith("#")))
+            Stopwatch watch = Stopwatch.StartNew();
+            while (count > 0 && !(received.Contains(pEnd) && received.EndsWith("#")) && watch.ElapsedMilliseconds < 60000)
             {
                 count = pFa.GetStream().Read(buffer, 0, buffer.Length);
                 received += Encoding.UTF8.GetString(buffer, 0, count);

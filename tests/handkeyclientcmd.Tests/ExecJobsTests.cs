@@ -18,7 +18,7 @@ namespace handkeyclientcmd.Tests
 
         public ExecJobsTests()
         {
-            mRun = Task.Run(mClient.run);
+            mRun = Task.Factory.StartNew(mClient.run, TaskCreationOptions.LongRunning);
             mFa = connectFa();
             // les commandes FA arrivées avant la connexion au lecteur sont ignorées
             Thread.Sleep(1000);

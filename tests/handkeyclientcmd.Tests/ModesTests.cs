@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using HandkeyClient;
 using Xunit;
@@ -14,12 +13,12 @@ namespace handkeyclientcmd.Tests
         public void stimAnswersBackupAndSendsSimulatedAccesses()
         {
             mClient.activateStim();
-            mRun = Task.Run(mClient.run);
+            mRun = Task.Factory.StartNew(mClient.run, TaskCreationOptions.LongRunning);
             TcpClient fa = connectFa();
-            Thread.Sleep(1000);
+            // le premier accès simulé arrive après la connexion du lecteur simulé : BACKUP n'est plus ignoré
+            Assert.Equal("#d1000:20151011203212#", receive(fa, "#d1000:"));
             send(fa, "BACKUP\n1000#");
             Assert.Equal("#100%##1000:1 10 100 2 20 3 30 4 40:0:1:61##100%##FINISHED#", receive(fa, "#FINISHED#"));
-            Assert.Equal("#d1000:20151011203212#", receive(fa, "#d1000:"));
             Assert.Equal("#a1000:20150101164535##1234:1 11 111 2 22 0 0 0 0:0:1:61#", receive(fa, "#1234:"));
         }
     }
@@ -39,7 +38,7 @@ namespace handkeyclientcmd.Tests
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
-            bool ended = Task.Run(mClient.runTests).Wait(120000);
+            bool ended = Task.Factory.StartNew(mClient.runTests, TaskCreationOptions.LongRunning).Wait(120000);
             new HandkeyClient(noReader).runTests();
             Console.SetOut(console);
 
