@@ -53,7 +53,7 @@ namespace handkeyclientcmd.Tests
         }
 
         [Fact]
-        public void singleRightIsWrittenAndSeveralAreOnlyAnswered()
+        public void singleAndSeveralRightsAreWritten()
         {
             atReader("enroll 1000");
             atReader("enroll 1001");
@@ -71,14 +71,17 @@ namespace handkeyclientcmd.Tests
             send(mFa, "1000-false#1001-false#");
             Assert.Matches("^#1000:" + sRecord + "61##50%##1001:" + sRecord + "61##100%#$", receive(mFa, "#100%#"));
             send(mFa, "BACKUP\n1000\n1001#");
-            Assert.Matches("#1000:" + sRecord + "0##1001:" + sRecord + "0#", receive(mFa, "#FINISHED#"));
+            Assert.Matches("#1000:" + sRecord + "61##1001:" + sRecord + "61#", receive(mFa, "#FINISHED#"));
         }
 
         [Fact]
         public void backupAnswersRecordsAndMissingIds()
         {
             atReader("enroll 1000");
-            send(mFa, "BACKUP\n1000\n4242#");
+            // une commande coupée entre deux segments TCP
+            send(mFa, "BACKUP\n10");
+            Thread.Sleep(300);
+            send(mFa, "00\n4242#");
             Assert.Matches("^#50%##100%##1000:" + sRecord + "0##Introuvable:4242##100%##FINISHED#$", receive(mFa, "#FINISHED#"));
         }
 

@@ -25,6 +25,9 @@ namespace handkeyclientcmd
 
         private List<TcpClient> mFaClients = new List<TcpClient>();
 
+        //Fin de trame reçue sans son # par client FA, en attente de la suite
+        private Dictionary<TcpClient, String> mPendingCommands = new Dictionary<TcpClient, String>();
+
         private List<FootPrintRequest> mFootPrintRequests = new List<FootPrintRequest>();
 
         //Paramètres de la stimulation
@@ -275,7 +278,12 @@ namespace handkeyclientcmd
 
 
 
-                                commands = System.Text.Encoding.ASCII.GetString(mData, 0, bytesRead);
+                                String pending;
+                                mPendingCommands.TryGetValue(client, out pending);
+                                commands = pending + System.Text.Encoding.ASCII.GetString(mData, 0, bytesRead);
+                                //Une commande coupée entre deux segments TCP attend son #
+                                mPendingCommands[client] = commands.Substring(commands.LastIndexOf('#') + 1);
+                                commands = commands.Substring(0, commands.LastIndexOf('#') + 1);
                                 Dictionary<String, Boolean> authorisations = new Dictionary<string, bool>();
 
                                 
@@ -809,10 +817,7 @@ namespace handkeyclientcmd
                             userRecord.timeZone = timezone;
                             mLogger.log(string.Format("Obtention de l'adhérent {0} avec succés. Positionnement de la timezone {1}.", id, timezone), true);
 
-                            if (quickAccess)
-                            {
-                                mHandKey.putUserRecord(userRecord);
-                            }
+                            mHandKey.putUserRecord(userRecord);
                             backupUserData(userRecord, pFaClient);
                         }
                         percentage++;
@@ -1191,6 +1196,7 @@ namespace handkeyclientcmd
                 else
                 {
                     mLogger.log("Le nettoyage de la base a échoué.", true);
+                    mHandKey.exitIdleMode();
                 }
 
             }
