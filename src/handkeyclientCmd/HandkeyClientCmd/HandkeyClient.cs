@@ -282,8 +282,9 @@ namespace handkeyclientcmd
                                 mPendingCommands.TryGetValue(client, out pending);
                                 commands = pending + System.Text.Encoding.ASCII.GetString(mData, 0, bytesRead);
                                 //Une commande coupée entre deux segments TCP attend son #
-                                mPendingCommands[client] = commands.Substring(commands.LastIndexOf('#') + 1);
-                                commands = commands.Substring(0, commands.LastIndexOf('#') + 1);
+                                int commandsEnd = commands.LastIndexOf('#') + 1;
+                                mPendingCommands[client] = commands.Substring(commandsEnd);
+                                commands = commands.Substring(0, commandsEnd);
                                 Dictionary<String, Boolean> authorisations = new Dictionary<string, bool>();
 
                                 
