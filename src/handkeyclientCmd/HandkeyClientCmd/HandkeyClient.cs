@@ -226,7 +226,7 @@ namespace handkeyclientcmd
                     byte[] fp = {1,11,111,2,22 };
                     userRecord.pTemplateVector.Set(fp);
                     userRecord.rejectThreshold = (ushort)1;
-                    userRecord.timeZone = 61;
+                    userRecord.timeZone = sTimeZoneNever;
                     userRecord.authorityLevel = RSI_AUTHORITY_LEVEL.RSI_AL_NONE;
 
 
@@ -1079,7 +1079,7 @@ namespace handkeyclientcmd
         {
             pUserRecord.pID.SetID(pUserId);
             pUserRecord.rejectThreshold = (ushort)1;
-            pUserRecord.timeZone = 61;
+            pUserRecord.timeZone = sTimeZoneNever;
 
             *(pUserRecord.pTemplateVector.str + 0) = (byte)1;
             *(pUserRecord.pTemplateVector.str + 1) = (byte)10;
