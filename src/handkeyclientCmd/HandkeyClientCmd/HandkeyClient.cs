@@ -51,7 +51,7 @@ namespace handkeyclientcmd
             IPAddress ip;
             IPAddress.TryParse(pParams.faIp, out ip);
            
-            mTcpServeur = new TcpListener(ip, (int)pParams.faPort);
+            mTcpServeur = new TcpListener(ip, pParams.faPort);
             mTcpServeur.Start();
 
             mStimToggle = true;
@@ -184,7 +184,7 @@ namespace handkeyclientcmd
                     }
 
 
-                    Thread.Sleep((int)mParams.mainLoopTemp);
+                    Thread.Sleep(mParams.mainLoopTemp);
 
                     GC.Collect();
                 }
@@ -225,7 +225,7 @@ namespace handkeyclientcmd
 
                     byte[] fp = {1,11,111,2,22 };
                     userRecord.pTemplateVector.Set(fp);
-                    userRecord.rejectThreshold = (ushort)1;
+                    userRecord.rejectThreshold = 1;
                     userRecord.timeZone = sTimeZoneNever;
                     userRecord.authorityLevel = RSI_AUTHORITY_LEVEL.RSI_AL_NONE;
 
@@ -556,11 +556,11 @@ namespace handkeyclientcmd
                     int nbBank = 0;
                     if (RSI_MODEL.RSI_RDR_MODEL_RSCANNER == readerInfo.model)
                     {
-                        nbBank = (int)Math.Ceiling((double)readerInfo.usersEnrolled / 53.0);
+                        nbBank = (int)Math.Ceiling(readerInfo.usersEnrolled / 53.0);
                     }
                     else
                     {
-                        nbBank = (int)Math.Ceiling((double)readerInfo.usersEnrolled / 256.0);
+                        nbBank = (int)Math.Ceiling(readerInfo.usersEnrolled / 256.0);
                     }
                     mLogger.log(string.Format("Nombre de bank: {0}", nbBank), true);
 
@@ -1078,18 +1078,18 @@ namespace handkeyclientcmd
         private unsafe void stimUserRecord(String pUserId, ref RSI_USER_RECORD pUserRecord)
         {
             pUserRecord.pID.SetID(pUserId);
-            pUserRecord.rejectThreshold = (ushort)1;
+            pUserRecord.rejectThreshold = 1;
             pUserRecord.timeZone = sTimeZoneNever;
 
-            *(pUserRecord.pTemplateVector.str + 0) = (byte)1;
-            *(pUserRecord.pTemplateVector.str + 1) = (byte)10;
-            *(pUserRecord.pTemplateVector.str + 2) = (byte)100;
-            *(pUserRecord.pTemplateVector.str + 3) = (byte)2;
-            *(pUserRecord.pTemplateVector.str + 4) = (byte)20;
-            *(pUserRecord.pTemplateVector.str + 5) = (byte)3;
-            *(pUserRecord.pTemplateVector.str + 6) = (byte)30;
-            *(pUserRecord.pTemplateVector.str + 7) = (byte)4;
-            *(pUserRecord.pTemplateVector.str + 8) = (byte)40;
+            *(pUserRecord.pTemplateVector.str + 0) = 1;
+            *(pUserRecord.pTemplateVector.str + 1) = 10;
+            *(pUserRecord.pTemplateVector.str + 2) = 100;
+            *(pUserRecord.pTemplateVector.str + 3) = 2;
+            *(pUserRecord.pTemplateVector.str + 4) = 20;
+            *(pUserRecord.pTemplateVector.str + 5) = 3;
+            *(pUserRecord.pTemplateVector.str + 6) = 30;
+            *(pUserRecord.pTemplateVector.str + 7) = 4;
+            *(pUserRecord.pTemplateVector.str + 8) = 40;
         }
 
         /// <summary>
